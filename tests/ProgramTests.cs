@@ -161,9 +161,9 @@ public class ProgramTests : IDisposable
     public void Job16_ArgumentErrorsEndTheRun(string args, string errors)
     {
         File.WriteAllText(Path.Combine(dir, "code.txt"), "#cell:A1,1,x");
-        (string output, string printed, int exitCode) = run(args.Split(' '));
-        Assert.Matches(errors, printed);
-        Assert.Equal(1, exitCode);
+        (string output, string errors, int exitCode) result = run(args.Split(' '));
+        Assert.Matches(errors, result.errors);
+        Assert.Equal(1, result.exitCode);
         Assert.False(File.Exists(Path.Combine(dir, "out.xlsx")));
     }
 
