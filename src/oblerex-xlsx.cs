@@ -42,6 +42,7 @@ namespace dranonia
             {
                 FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read);
                 sl = new SLDocument(fs);
+                fs.Close();
                 loaded = true;
 
                 List<SLDefinedName> lnames = sl.GetDefinedNames();
@@ -49,11 +50,11 @@ namespace dranonia
                 // to the same list without clearing it, and setName uses the first match.
                 foreach (SLDefinedName ln in lnames)
                 {
-                    Regex regex = new Regex(@"^(.*)+[\!](.*)+$");
+                    Regex regex = new Regex(@"^(.*)[\!](.*)$");
                     if (regex.IsMatch(ln.Text))
                     {
                         // Splitting at the first "!" keeps the sheet part whole; a quoted sheet
-                        // name keeps its quotes in parts[0].
+                        // name loses its quotes when it is stored below, as SelectWorksheet wants.
                         string[] parts = ln.Text.Split(new string[] { "!" }, 2, StringSplitOptions.None);
                         if (parts.Length == 2)
                         {
@@ -66,7 +67,7 @@ namespace dranonia
                             {
                                 // We only want one cell as this can be used to fill
                                 // many cols in one go.
-                                definedNames.Add(new XlsxDefinedName(ln.Name, parts[0], cells[0]));
+                                definedNames.Add(new XlsxDefinedName(ln.Name, parts[0].Trim('\'').Replace("''", "'"), cells[0]));
                             }
                         }
                     }

@@ -152,6 +152,14 @@ public class ProgramTests : IDisposable
         Assert.Equal(before, File.ReadAllBytes(output));
     }
 
+    [Fact]
+    public void Job15_SaveOverTheSourceWorkbook()
+    {
+        File.WriteAllText(Path.Combine(dir, "code.txt"), "#cell:A1,1,x");
+        Assert.Equal("", run("--source", "in.xlsx", "--code", "code.txt", "--output", "in.xlsx").errors);
+        Assert.Equal("x", run("--source", "in.xlsx", "--get-cells", "A1").output);
+    }
+
     [Theory]
     [InlineData("--code code.txt --output out.xlsx", "^Xlsx error: No excel file provided.$")]
     [InlineData("--source missing.xlsx --code code.txt --output out.xlsx", "^Xlsx error: No excel file provided.$")]

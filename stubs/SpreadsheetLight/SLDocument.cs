@@ -60,9 +60,13 @@ namespace SpreadsheetLight
         // only by SelectWorksheet.
         private IXLWorksheet selected;
 
+        // The workbook is read from a copy of the stream, so the caller may close it straight away.
         public SLDocument(Stream stream)
         {
-            workbook = new XLWorkbook(stream);
+            MemoryStream copy = new MemoryStream();
+            stream.CopyTo(copy);
+            copy.Position = 0;
+            workbook = new XLWorkbook(copy);
             selected = workbook.Worksheet(1);
             DocumentProperties = new SLDocumentProperties(workbook.Properties);
         }
