@@ -577,11 +577,11 @@ namespace dranonia
                 // Arguments are split on every comma, so a literal comma inside a value must be
                 // written as {{comma}}; it is restored only after the split. getCells emits the
                 // same escape, so its output can be fed back as values.
-                string[] args2 = cmd[1].Split(new string[] { "," }, StringSplitOptions.None);
-                var arglen = args2.Length;
+                string[] cmdArgs = cmd[1].Split(new string[] { "," }, StringSplitOptions.None);
+                var arglen = cmdArgs.Length;
                 for (int i = 0; i < arglen; i++)
                 {
-                    args2[i] = args2[i].Replace("{{comma}}", ",");
+                    cmdArgs[i] = cmdArgs[i].Replace("{{comma}}", ",");
                 }
 
                 /////////////////////////////////////////////////////////
@@ -598,12 +598,12 @@ namespace dranonia
                     string[] values = new string[arglen - 2];
                     for (int i = 2; i < arglen; i++)
                     {
-                        values[i - 2] = args2[i];
+                        values[i - 2] = cmdArgs[i];
                     }
                     int width = 0;
-                    if (int.TryParse(args2[1], out width))
+                    if (int.TryParse(cmdArgs[1], out width))
                     {
-                        xlsx.setCell("", args2[0], width, values);
+                        xlsx.setCell("", cmdArgs[0], width, values);
                     }
                     else
                     {
@@ -622,12 +622,12 @@ namespace dranonia
                     string[] values = new string[arglen - 2];
                     for (int i = 2; i < arglen; i++)
                     {
-                        values[i - 2] = args2[i];
+                        values[i - 2] = cmdArgs[i];
                     }
                     int width = 0;
-                    if (int.TryParse(args2[1], out width))
+                    if (int.TryParse(cmdArgs[1], out width))
                     {
-                        xlsx.setName(args2[0], width, values);
+                        xlsx.setName(cmdArgs[0], width, values);
                     }
                     else
                     {
@@ -636,85 +636,85 @@ namespace dranonia
                 }
                 else if (what == "clearCells" && arglen == 2)
                 {
-                    xlsx.clearCells(args2[0], args2[1]);
+                    xlsx.clearCells(cmdArgs[0], cmdArgs[1]);
                 }
                 else if (what == "mergeCells" && arglen == 2)
                 {
-                    xlsx.mergeCells(args2[0], args2[1]);
+                    xlsx.mergeCells(cmdArgs[0], cmdArgs[1]);
                 }
                 else if (what == "unmergeCells" && arglen == 2)
                 {
-                    xlsx.unmergeCells(args2[0], args2[1]);
+                    xlsx.unmergeCells(cmdArgs[0], cmdArgs[1]);
                 }
                 else if (what == "title" && arglen == 1)
                 {
-                    xlsx.setTitle(args2[0]);
+                    xlsx.setTitle(cmdArgs[0]);
                 }
                 else if (what == "author" && arglen == 1)
                 {
-                    xlsx.setAuthor(args2[0]);
+                    xlsx.setAuthor(cmdArgs[0]);
                 }
                 else if (what == "description" && arglen == 1)
                 {
-                    xlsx.setDescription(args2[0]);
+                    xlsx.setDescription(cmdArgs[0]);
                 }
                 else if (what == "addWorksheet" && arglen == 1)
                 {
-                    xlsx.addWorksheet(args2[0]);
+                    xlsx.addWorksheet(cmdArgs[0]);
                 }
                 else if (what == "copyWorksheet" && arglen == 2)
                 {
-                    xlsx.copyWorksheet(args2[0], args2[1]);
+                    xlsx.copyWorksheet(cmdArgs[0], cmdArgs[1]);
                 }
                 else if (what == "moveWorksheet" && arglen == 2)
                 {
                     // Int32.Parse throws on non-numeric input, which ends the whole run before
                     // anything is saved.
-                    xlsx.moveWorksheet(args2[0], Int32.Parse(args2[1]));
+                    xlsx.moveWorksheet(cmdArgs[0], Int32.Parse(cmdArgs[1]));
                 }
                 else if (what == "renameWorksheet" && arglen == 2)
                 {
-                    xlsx.renameWorksheet(args2[0], args2[1]);
+                    xlsx.renameWorksheet(cmdArgs[0], cmdArgs[1]);
                 }
                 else if (what == "removeWorksheet" && arglen == 1)
                 {
-                    xlsx.removeWorksheet(args2[0]);
+                    xlsx.removeWorksheet(cmdArgs[0]);
                 }
                 else if (what == "hideWorksheet" && arglen == 1)
                 {
-                    xlsx.hideWorksheet(args2[0]);
+                    xlsx.hideWorksheet(cmdArgs[0]);
                 }
                 else if (what == "selectWorksheet" && arglen == 1)
                 {
-                    xlsx.selectWorksheet(args2[0]);
+                    xlsx.selectWorksheet(cmdArgs[0]);
                 }
                 else if (what == "addRows" && arglen == 2)
                 {
-                    xlsx.addRows(Int32.Parse(args2[0]), Int32.Parse(args2[1]));
+                    xlsx.addRows(Int32.Parse(cmdArgs[0]), Int32.Parse(cmdArgs[1]));
                 }
                 else if (what == "addColumns" && arglen == 2)
                 {
-                    xlsx.addColumns(args2[0], Int32.Parse(args2[1]));
+                    xlsx.addColumns(cmdArgs[0], Int32.Parse(cmdArgs[1]));
                 }
                 else if (what == "copyRows" && arglen == 3)
                 {
-                    xlsx.copyRows(Int32.Parse(args2[0]), Int32.Parse(args2[1]), Int32.Parse(args2[2]));
+                    xlsx.copyRows(Int32.Parse(cmdArgs[0]), Int32.Parse(cmdArgs[1]), Int32.Parse(cmdArgs[2]));
                 }
                 else if (what == "copyColumns" && arglen == 3)
                 {
-                    xlsx.copyColumns(args2[0], args2[1], args2[2]);
+                    xlsx.copyColumns(cmdArgs[0], cmdArgs[1], cmdArgs[2]);
                 }
                 else if (what == "removeRows" && arglen == 2)
                 {
-                    xlsx.removeRows(Int32.Parse(args2[0]), Int32.Parse(args2[1]));
+                    xlsx.removeRows(Int32.Parse(cmdArgs[0]), Int32.Parse(cmdArgs[1]));
                 }
                 else if (what == "removeColumns" && arglen == 2)
                 {
-                    xlsx.removeColumns(args2[0], Int32.Parse(args2[1]));
+                    xlsx.removeColumns(cmdArgs[0], Int32.Parse(cmdArgs[1]));
                 }
                 else if (what == "insertImage" && arglen == 2)
                 {
-                    xlsx.insertImage(args2[0], args2[1]);
+                    xlsx.insertImage(cmdArgs[0], cmdArgs[1]);
                 }
 
             }
