@@ -33,7 +33,7 @@ public class ProgramTests : IDisposable
     }
 
     [Fact]
-    public void Job01_ReadCells()
+    public void ReadCells()
     {
         Assert.Equal(("2,1,a{{comma}}b,2.5,", "", 0), run("--source", "in.xlsx", "--get-cells", "C3:B2"));
         Assert.Equal("1", run("--source", "in.xlsx", "--get-cells", "B2").output);
@@ -42,35 +42,35 @@ public class ProgramTests : IDisposable
     }
 
     [Fact]
-    public void Job02_WriteCells()
+    public void WriteCells()
     {
         Assert.Equal("", script("#cell:B2,3,1,2.5,text,4,5,6,7"));
         Assert.Equal("3,1,2.5,text,4,5,6,7,,", cells("B2:D4"));
     }
 
     [Fact]
-    public void Job03_WriteThroughDefinedNameSelectsItsSheet()
+    public void WriteThroughDefinedNameSelectsItsSheet()
     {
         Assert.Equal("", script("#selectWorksheet:Other\n#named:Total,3,7,8,9\n#cell:A1,1,x"));
         Assert.Equal("4,x,,,,,7,8,9", cells("A1:D2"));
     }
 
     [Fact]
-    public void Job04_ClearCells()
+    public void ClearCells()
     {
         script("#cell:A1,4,a,b,c,d,e,f,g,h,i,j,k,l,m,n,o,p\n#clearCells:B2,C3");
         Assert.Equal("4,a,b,c,d,e,,,h,i,,,l,m,n,o,p", cells("A1:D4"));
     }
 
     [Fact]
-    public void Job05_MergeAndUnmerge()
+    public void MergeAndUnmerge()
     {
         script("#mergeCells:A1,C1\n#mergeCells:A3,B3\n#unmergeCells:A3,B3");
         Assert.Equal("A1:C1", string.Join(" ", saved().Worksheet("Data").MergedRanges.Select(r => r.RangeAddress.ToString())));
     }
 
     [Fact]
-    public void Job06_DocumentProperties()
+    public void DocumentProperties()
     {
         script("#title:T\n#author:A\n#description:D");
         XLWorkbookProperties properties = saved().Properties;
@@ -78,7 +78,7 @@ public class ProgramTests : IDisposable
     }
 
     [Fact]
-    public void Job07_AddAndCopyWorksheets()
+    public void AddAndCopyWorksheets()
     {
         script("#addWorksheet:New\n#copyWorksheet:Data,Copy\n#cell:A1,1,x");
         Assert.Equal("Data Other New Copy", sheets());
@@ -87,14 +87,14 @@ public class ProgramTests : IDisposable
     }
 
     [Fact]
-    public void Job08_MoveAndRenameWorksheets()
+    public void MoveAndRenameWorksheets()
     {
         script("#addWorksheet:New\n#moveWorksheet:Other,1\n#renameWorksheet:New,Renamed");
         Assert.Equal("Other Data Renamed", sheets());
     }
 
     [Fact]
-    public void Job09_RemoveAndHideWorksheets()
+    public void RemoveAndHideWorksheets()
     {
         script("#addWorksheet:Secret\n#removeWorksheet:Other\n#hideWorksheet:Secret");
         Assert.Equal("Data Secret", sheets());
@@ -102,21 +102,21 @@ public class ProgramTests : IDisposable
     }
 
     [Fact]
-    public void Job10_SelectWorksheet()
+    public void SelectWorksheet()
     {
         script("#selectWorksheet:Other\n#cell:B1,1,x");
         Assert.Equal("2,other,x", cells("A1:B1", "Other"));
     }
 
     [Fact]
-    public void Job11_InsertRowsAndColumns()
+    public void InsertRowsAndColumns()
     {
         script("#addRows:2,3\n#addColumns:B,2");
         Assert.Equal("2,1,a{{comma}}b,2.5,", cells("D5:E6"));
     }
 
     [Fact]
-    public void Job12_CopyRowsAndColumns()
+    public void CopyRowsAndColumns()
     {
         script("#copyRows:2,2,10\n#copyRows:2,3,12\n#copyColumns:B,B,F\n#copyColumns:B,C,H");
         Assert.Equal("2,1,a{{comma}}b,,,1,a{{comma}}b,2.5,", cells("B10:C13"));
@@ -124,14 +124,14 @@ public class ProgramTests : IDisposable
     }
 
     [Fact]
-    public void Job13_DeleteRowsAndColumns()
+    public void DeleteRowsAndColumns()
     {
         script("#cell:A1,3,a,b,c,d,e,f,g,h,i\n#removeRows:2,1\n#removeColumns:B,1");
         Assert.Equal("3,a,c,,g,i,", cells("A1:C2"));
     }
 
     [Fact]
-    public void Job14_InsertImage()
+    public void InsertImage()
     {
         File.WriteAllBytes(Path.Combine(dir, "logo.png"), Convert.FromBase64String(
             "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg=="));
@@ -140,7 +140,7 @@ public class ProgramTests : IDisposable
     }
 
     [Fact]
-    public void Job15_SaveIsRefusedWhileTheOutputIsHeldOpen()
+    public void SaveIsRefusedWhileTheOutputIsHeldOpen()
     {
         string output = Path.Combine(dir, "out.xlsx");
         File.Copy(Path.Combine(dir, "in.xlsx"), output);
@@ -153,7 +153,7 @@ public class ProgramTests : IDisposable
     }
 
     [Fact]
-    public void Job15_SaveOverTheSourceWorkbook()
+    public void SaveOverTheSourceWorkbook()
     {
         File.WriteAllText(Path.Combine(dir, "code.txt"), "#cell:A1,1,x");
         Assert.Equal("", run("--source", "in.xlsx", "--code", "code.txt", "--output", "in.xlsx").errors);
@@ -166,7 +166,7 @@ public class ProgramTests : IDisposable
     [InlineData("--source code.txt --code code.txt --output out.xlsx", "^Xlsx error: Could not open code.txt: .+\nXlsx error: Could not open the xlsx file.$")]
     [InlineData("--source in.xlsx --output out.xlsx", "^Xlsx error: No code file provided.$")]
     [InlineData("--source in.xlsx --code code.txt", "^Xlsx error: No output file provided.$")]
-    public void Job16_ArgumentErrorsEndTheRun(string args, string errors)
+    public void ArgumentErrorsEndTheRun(string args, string errors)
     {
         File.WriteAllText(Path.Combine(dir, "code.txt"), "#cell:A1,1,x");
         (string output, string errors, int exitCode) result = run(args.Split(' '));
